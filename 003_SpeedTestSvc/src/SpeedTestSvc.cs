@@ -1,0 +1,60 @@
+using SpeedTestDll;
+using System.ServiceProcess;
+using System.Threading;
+
+namespace SpeedTestSvc
+{
+    public class SpeedTestSvc : ServiceBase
+    {
+        private System.ComponentModel.IContainer components = null;
+
+        public SpeedTest bgb = null;
+
+        public SpeedTestSvc()
+        {
+            ServiceName = "SpeedTestSvc";
+            InitializeComponent();
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            bgb = new SpeedTest(49986, "SpeedTest Server");
+            bgb.Start();
+            ThreadStart mon = new ThreadStart(MonitorThread);
+            Thread monitorThread = new Thread(mon);
+            monitorThread.Start();
+        }
+
+
+        protected override void OnStop()
+        {
+            bgb.Stop();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+        private void InitializeComponent()
+        {
+            this.ServiceName = "SpeedTestSvc";
+        }
+
+        private void MonitorThread()
+        {
+            long secIdle = 0;
+            while (bgb != null && !bgb.GetShuttingDown())
+            {
+                Thread.Sleep(30000);
+                if (secIdle >= 60 * 60 * 6 * 1000 || secIdle == 0)
+                    secIdle = 0;
+
+                secIdle += 30000;
+            }
+        }
+    }
+}
