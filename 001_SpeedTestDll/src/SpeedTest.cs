@@ -169,11 +169,14 @@ namespace SpeedTestDll
             // and numThreads and maxSockets size the arrays below.
             LoadSettings();
 
+            // The caller's title is used, and its port wins over config.txt unless it is the default.
+            this.title = Title;
+            if (Port != DEFAULT_PORT) this.port = Port;
+
             CreateDebugFile();
 
-            // Registration is started here whatever publicOn is set to. Only the per-connection
-            // calls check publicOn.
-            BeginRegisterServer();
+            // Registration is started only when publicOn is set, as are the per-connection calls.
+            if (this.publicOn) BeginRegisterServer();
 		    // Start only ever uses index 0. numThreads is always 1, because the NUM_THREADS config
 		    // key cannot change it.
 		    serverThread = new Thread[numThreads];
@@ -424,7 +427,7 @@ namespace SpeedTestDll
 
                     string str = "";
 
-				    string[] aLine = line.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
+				    string[] aLine = line.Split(new char[] { '=' }, 2, StringSplitOptions.RemoveEmptyEntries);
 				
 				    if(aLine.GetLength(0) == 2)
 				    {
@@ -673,8 +676,8 @@ namespace SpeedTestDll
 					    }
 					    else if(var.ToUpper().Equals("SPEED_TEST_REGISTRATION_URL"))
 					    {
-						    // Split with RemoveEmptyEntries never yields an empty value here, so
-						    // this branch takes any URL that has no '=' in it.
+						    // Lines are split at the first '=' only, so the URL keeps its own '='
+						    // signs; RemoveEmptyEntries never yields an empty value here.
 						    if(value != null && !value.Equals(""))
 						    {
 							    this.speedTestRegUrl = value;
@@ -770,8 +773,7 @@ namespace SpeedTestDll
 
         public void GetLocalIPAddress()
         {
-            // Lists only IPv4 host addresses, numbered from 1. Output goes through wr, so it shows
-            // only when debug is on.
+            // Lists only IPv4 host addresses, numbered from 1, on the console.
             IPHostEntry host = Dns.GetHostEntry(Dns.GetHostName());
 
             int i = 1;
@@ -780,7 +782,7 @@ namespace SpeedTestDll
             {
                 if (ip.AddressFamily == AddressFamily.InterNetwork)
                 {
-                    wr(i + ": " + ip.ToString());
+                    Console.WriteLine(i + ": " + ip.ToString());
                     i++;
                 }
             }
@@ -873,6 +875,7 @@ namespace SpeedTestDll
         public void Stop()
         {
             this.shuttingDown = true;
+            this.CloseAllConnections();
         }
 
 	    public void Start() 
@@ -934,10 +937,10 @@ namespace SpeedTestDll
             wr("StartListening");
 
 		    // Establish the local endpoint for the socket.
-		    IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Any, this.port);
+		    IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Parse(this.localIpAddress), this.port);
 			
 		    // Create a TCP/IP socket.
-		    Socket listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+		    Socket listener = new Socket(localEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 
             // These timeouts are copied onto each accepted socket in AcceptCallback. A timeout of
             // 0 means an infinite wait.

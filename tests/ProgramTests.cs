@@ -1,0 +1,64 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace SpeedTestTests
+{
+    public class ProgramTests
+    {
+        [Fact]
+        public void ConsoleProgramServesOnItsArgumentPortAndPrintsStateAndConfig()
+        {
+            int port = TestServer.FreePort();
+            TestServer.WriteConfig(TestServer.FreePort(), "debug=0\n");
+            TextWriter console = Console.Out;
+            TextReader input = Console.In;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            Console.SetIn(new StringReader("s\nc\nq\n"));
+            try
+            {
+                SpeedTestExe.Program.Main(new[] { "" + port });
+            }
+            finally
+            {
+                Console.SetOut(console);
+                Console.SetIn(input);
+            }
+
+            string printed = output.ToString();
+            Assert.Contains("==========CURRENT STATE===========", printed);
+            Assert.Contains("==========CURRENT CONFIG===========", printed);
+            Assert.Matches(new Regex(@"^Found local ip pool: \r?\n1: \d+\.\d+\.\d+\.\d+\r?$", RegexOptions.Multiline), printed);
+            TestServer.AssertDownload(TestServer.Request(port, "1??"), 1024);
+        }
+
+        [Fact]
+        public void ServiceServesUnderMonoServiceAndEndsOnSigterm()
+        {
+            int port = TestServer.FreePort();
+            string home = TestServer.WriteConfig(port);
+            ProcessStartInfo start = new ProcessStartInfo("mono-service",
+                "--no-daemon -l:" + Path.Combine(home, "svc.lock") + " " + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SpeedTestSvc.exe"));
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            start.EnvironmentVariables["XDG_CONFIG_HOME"] = home;
+
+            using (Process service = Process.Start(start))
+            {
+                service.BeginOutputReadLine();
+                try
+                {
+                    TestServer.AssertDownload(TestServer.Request(port, "1??"), 1024);
+                }
+                finally
+                {
+                    Process.Start("kill", "-TERM " + service.Id).WaitForExit();
+                    Assert.True(service.WaitForExit(60000));
+                }
+            }
+        }
+    }
+}
