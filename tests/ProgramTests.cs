@@ -6,7 +6,7 @@ using Xunit;
 
 namespace SpeedTestTests
 {
-    public class ProgramTests
+    public class ProgramTests : ConfigTest
     {
         [Fact]
         public void ConsoleProgramServesOnItsArgumentPortAndPrintsStateAndConfig()

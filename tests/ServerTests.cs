@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SpeedTestTests
 {
-    public class ServerTests
+    public class ServerTests : ConfigTest
     {
         [Fact]
         public void FixedDownloadsSendTheLengthThenThatManyZeros()

@@ -11,6 +11,17 @@ using Xunit;
 namespace SpeedTestTests
 {
     /// <summary>
+    /// Deletes the config folder of the test that just ran.
+    /// </summary>
+    public abstract class ConfigTest : IDisposable
+    {
+        public void Dispose()
+        {
+            Directory.Delete(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), true);
+        }
+    }
+
+    /// <summary>
     /// Writes a test's own config.txt and talks to the server over loopback.
     /// </summary>
     public static class TestServer
