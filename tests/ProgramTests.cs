@@ -13,22 +13,8 @@ namespace SpeedTestTests
         {
             int port = TestServer.FreePort();
             TestServer.WriteConfig(TestServer.FreePort(), "debug=0\n");
-            TextWriter console = Console.Out;
-            TextReader input = Console.In;
-            StringWriter output = new StringWriter();
-            Console.SetOut(output);
-            Console.SetIn(new StringReader("s\nc\nq\n"));
-            try
-            {
-                SpeedTestExe.Program.Main(new[] { "" + port });
-            }
-            finally
-            {
-                Console.SetOut(console);
-                Console.SetIn(input);
-            }
+            string printed = TestServer.Printed(() => SpeedTestExe.Program.Main(new[] { "" + port }), "s\nc\nq\n");
 
-            string printed = output.ToString();
             Assert.Contains("==========CURRENT STATE===========", printed);
             Assert.Contains("==========CURRENT CONFIG===========", printed);
             Assert.Matches(new Regex(@"^Found local ip pool: \r?\n1: \d+\.\d+\.\d+\.\d+\r?$", RegexOptions.Multiline), printed);

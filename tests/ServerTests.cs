@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -95,19 +94,8 @@ namespace SpeedTestTests
         {
             int port = TestServer.FreePort();
             TestServer.WriteConfig(port, "max_sockets=2\nconnection_timeout_ms=abc\nin_buffer_size=3000000\nlocal_ip_address=not-an-address\n");
-            TextWriter console = Console.Out;
-            StringWriter output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                new SpeedTest(port, "test");
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
+            string printed = TestServer.Printed(() => new SpeedTest(port, "test"));
 
-            string printed = output.ToString();
             Assert.Contains("Found max_sockets: 10" + Environment.NewLine, printed);
             Assert.Contains("Found connection_timeout_ms: 15000 ms", printed);
             Assert.Contains("Found in_buffer_size: 3000000 bytes", printed);

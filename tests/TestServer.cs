@@ -61,6 +61,28 @@ namespace SpeedTestTests
         }
 
         /// <summary>
+        /// Runs the code with the given standard input and returns what it printed.
+        /// </summary>
+        public static string Printed(Action run, string input = "")
+        {
+            TextWriter console = Console.Out;
+            TextReader keyboard = Console.In;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            Console.SetIn(new StringReader(input));
+            try
+            {
+                run();
+            }
+            finally
+            {
+                Console.SetOut(console);
+                Console.SetIn(keyboard);
+            }
+            return output.ToString();
+        }
+
+        /// <summary>
         /// Connects, waiting while the listener thread is still starting.
         /// </summary>
         public static Socket Connect(string host, int port)
