@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -37,12 +38,18 @@ namespace SpeedTestTests
                 service.BeginOutputReadLine();
                 try
                 {
+                    // A client that resets right after connecting leaves the service running.
+                    using (Socket reset = TestServer.Connect("127.0.0.1", port))
+                    {
+                        reset.LingerState = new LingerOption(true, 0);
+                    }
                     TestServer.AssertDownload(TestServer.Request(port, "1??"), 1024);
                 }
                 finally
                 {
                     Process.Start("kill", "-TERM " + service.Id).WaitForExit();
                     Assert.True(service.WaitForExit(60000));
+                    Assert.Equal(0, service.ExitCode);
                 }
             }
         }

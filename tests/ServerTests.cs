@@ -1,7 +1,10 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using SpeedTestDll;
 using Xunit;
 
@@ -156,23 +159,76 @@ namespace SpeedTestTests
         }
 
         [Fact]
-        public void StopClosesOpenConnections()
+        public void ConnectionsOverMaxSocketsAreClosedAndClientsThatCloseFreeTheirSlots()
+        {
+            int port = TestServer.FreePort();
+            SpeedTest server = TestServer.Start(port, "max_sockets=5\n");
+            Socket[] idle = new Socket[5];
+            for (int i = 0; i < idle.Length; i++)
+            {
+                idle[i] = TestServer.Connect("127.0.0.1", port);
+            }
+            TestServer.WaitFor(() => server.GetSocketCount() == 5);
+
+            using (Socket over = TestServer.Connect("127.0.0.1", port))
+            {
+                Assert.Empty(TestServer.ReadToClose(over));
+            }
+
+            foreach (Socket s in idle)
+            {
+                s.Close();
+            }
+            TestServer.WaitFor(() => server.GetSocketCount() == 0);
+            Assert.Equal(0, server.GetSocketCount());
+            TestServer.AssertDownload(TestServer.Request(port, "1??"), 1024);
+        }
+
+        [Fact]
+        public void DebugLogStaysWholeWhileClientsAreServedAtOnce()
+        {
+            int port = TestServer.FreePort();
+            string home = TestServer.WriteConfig(port, "debug=1\n");
+            new SpeedTest(port, "test").Start();
+
+            Parallel.For(0, 200, new ParallelOptions { MaxDegreeOfParallelism = 8 },
+                i => TestServer.AssertDownload(TestServer.Request(port, "1??"), 1024));
+
+            using (FileStream log = new FileStream(Path.Combine(home, "NorvotecSpeedTest", "debug.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                int b;
+                while ((b = log.ReadByte()) != -1)
+                {
+                    Assert.NotEqual(0, b);
+                }
+            }
+        }
+
+        [Fact]
+        public void PortInUseIsShownAndStopClosesOpenConnectionsAndTheListener()
         {
             int port = TestServer.FreePort();
             SpeedTest server = TestServer.Start(port);
 
             using (Socket idle = TestServer.Connect("127.0.0.1", port))
             {
-                for (int i = 0; i < 50 && server.GetSocketCount() == 0; i++)
-                {
-                    System.Threading.Thread.Sleep(100);
-                }
+                TestServer.WaitFor(() => server.GetSocketCount() == 1);
                 Assert.Equal(1, server.GetSocketCount());
+
+                string printed = TestServer.Printed(() =>
+                {
+                    new SpeedTest(port, "second").Start();
+                    Thread.Sleep(2000);
+                });
+                Assert.Contains("Could not listen on 127.0.0.1:" + port + ": ", printed);
 
                 server.Stop();
                 idle.ReceiveTimeout = 5000;
                 Assert.Empty(TestServer.ReadToClose(idle));
             }
+
+            TestServer.WaitFor(() => TestServer.PortFree(port));
+            Assert.True(TestServer.PortFree(port));
         }
     }
 }

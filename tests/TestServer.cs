@@ -105,6 +105,35 @@ namespace SpeedTestTests
         }
 
         /// <summary>
+        /// Waits up to 5 s for the condition, which the server meets on its own threads.
+        /// </summary>
+        public static void WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 50 && !condition(); i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>
+        /// Whether the port on 127.0.0.1 can be bound, so no listener holds it.
+        /// </summary>
+        public static bool PortFree(int port)
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, port);
+            try
+            {
+                l.Start();
+                l.Stop();
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Sends the request and returns all that comes back until the server closes.
         /// </summary>
         public static byte[] Request(string host, int port, byte[] request)

@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Collections.Generic;
 using net.jbcg.Encryption;
 using System.IO;
+using System.Runtime.CompilerServices;
 
 namespace SpeedTestDll
 {
@@ -717,6 +718,7 @@ namespace SpeedTestDll
 				
 				    line = reader.ReadLine();
 			    }
+			    reader.Close();
 		    }
 		    else
 		    {
@@ -823,10 +825,16 @@ namespace SpeedTestDll
 		    {
 			    Boolean forceYes = false;
 
-			    for(int i=0; i<this.socketCount; i++)
+			    // A copy taken under the lock, so removals below skip no entry and adds from
+			    // other threads do not change the list while it is read.
+			    Monitor.Enter(this.connSockets);
+			    object[] sockets = this.connSockets.ToArray();
+			    Monitor.Exit(this.connSockets);
+
+			    for(int i=0; i<sockets.Length; i++)
 			    {
     				
-				    StateObject socket = (StateObject)this.connSockets[i];
+				    StateObject socket = (StateObject)sockets[i];
 
 				    // New lets handle the disconnected socket
 				    try
@@ -876,6 +884,8 @@ namespace SpeedTestDll
         {
             this.shuttingDown = true;
             this.CloseAllConnections();
+            // Wakes the listening loop, which then ends and closes the listener.
+            this.allDone.Set();
         }
 
 	    public void Start() 
@@ -890,8 +900,10 @@ namespace SpeedTestDll
 
 	    /// <summary>
 	    /// Writes to the console only when debug is on, and to the file only when a writer was
-	    /// opened. A null message is written to the file as an empty line.
+	    /// opened. A null message is written to the file as an empty line. The listener, callback
+	    /// and registration threads share one writer, so their calls take turns.
 	    /// </summary>
+	    [MethodImpl(MethodImplOptions.Synchronized)]
 	    private void wr(string s)
 	    {
 		    if(this.debugOn)
@@ -977,9 +989,16 @@ namespace SpeedTestDll
 		    } 
 		    catch (Exception ex) 
 		    {
+			    // A port in use or an address not on this machine is shown whatever debug is,
+			    // since nothing listens after this.
+			    if (ex is SocketException) Console.WriteLine("Could not listen on " + localEndPoint + ": " + ex.Message);
 			    wr("Error caught in StartListening.");
                 wr(ex.Message);
                 wr(ex.StackTrace);
+		    }
+		    finally
+		    {
+			    listener.Close();
 		    }
 	    }
 
@@ -987,6 +1006,9 @@ namespace SpeedTestDll
 	    {
 		    // Signal the main thread to continue.
 		    allDone.Set();
+
+		    // After Stop the listener is closed, and this callback has no connection to take.
+		    if (this.shuttingDown) return;
 
 		    // Get the socket that handles the client request.
 		    Socket lstnr = (Socket)ar.AsyncState;
@@ -1011,7 +1033,9 @@ namespace SpeedTestDll
 
             wr("Socket receive buffer size 2: " + handler.ReceiveBufferSize);
 	        
-		    wr("Found connection request on " + DateTime.Now.Ticks + " from " + state.workSocket.RemoteEndPoint);
+		    // A client that reset right after connecting has no remote end point any more; the
+		    // receive below then fails and removes its socket.
+		    try{wr("Found connection request on " + DateTime.Now.Ticks + " from " + state.workSocket.RemoteEndPoint);}catch(SocketException){}
 	    
                 // Every accepted connection asks for registration when public is on.
                 // RegisterServerWebCall itself limits the actual call to once per day, but each
@@ -1023,8 +1047,8 @@ namespace SpeedTestDll
 
                 try
                 {
-                    // When the count is at maxSockets, the request is only logged; no receive is
-                    // posted for it.
+                    // When the count is at maxSockets, the request is logged and its connection
+                    // closed; no receive is posted for it.
                     if(this.socketCount < this.maxSockets)
                     {
                         // Increment the current socket count
@@ -1042,6 +1066,7 @@ namespace SpeedTestDll
                     else
                     {
                         this.wr("Socket count has reached the max. Cannot process request.");
+                        handler.Close();
                     }
                 }
                 catch(Exception ex)
@@ -1209,11 +1234,11 @@ namespace SpeedTestDll
                                 bSize = new byte[4];
                                 Array.Copy(b2, bSize, 4);
 
-                                // The length is checked against the fixed MAX_XFER_LIMIT of
-                                // 104857600 bytes (100 MiB), not the configured max_xfer_size.
-                                // Zero or negative values are rejected too. The thrown exception
-                                // ends in the generic catch, which removes the socket.
-                                if (state.expecting <= 0 || state.expecting > MAX_XFER_LIMIT)
+                                // The length is checked against the configured max_xfer_size
+                                // (104857600 bytes, 100 MiB, by default). Zero or negative values
+                                // are rejected too. The thrown exception ends in the generic
+                                // catch, which removes the socket.
+                                if (state.expecting <= 0 || state.expecting > this.maxXferSize)
                                 {
                                     throw new Exception("Illegal array size: " + state.expecting);
                                 }
@@ -1240,9 +1265,9 @@ namespace SpeedTestDll
                                 {
                                     bytesRead = handler.Receive(state.inBuffer);
 
-                                    if (bytesRead == -1)  // Socket closed
+                                    if (bytesRead == 0)  // Socket closed
                                     { 
-                                        wr("Found -1 in socket read...exiting....");
+                                        wr("Found 0 in socket read...exiting....");
                                         break;
                                     }
 
@@ -1712,6 +1737,11 @@ namespace SpeedTestDll
 
                                 break;
                         }
+                    }
+                    else
+                    {
+                        // Zero bytes: the client closed without a request, so its slot is freed.
+                        RemoveSocket(state);
                     }
                 }
                 catch (SocketException ex)
