@@ -243,7 +243,7 @@ namespace SpeedTestDll
                         this.serverRegistrationNow = -1;
 
                         // Set the one day from now expiration date
-                        string s = (string)this.speedTestRegUrl.Clone();
+                        string url = (string)this.speedTestRegUrl.Clone();
 
                         DateTime now = DateTime.Now;
                         now = now.AddDays(1);
@@ -255,27 +255,27 @@ namespace SpeedTestDll
 
                         // Each {name} placeholder in the template is replaced with an escaped
                         // value. Placeholders missing from a custom URL are simply left out.
-                        s = s.Replace("{expireDate}", expireDate);
+                        url = url.Replace("{expireDate}", expireDate);
 
-                        s = s.Replace("{port}", Uri.EscapeDataString("" + this.port));
-                        s = s.Replace("{inBufferBytes}", Uri.EscapeDataString("" + this.inBufferSize));
-                        s = s.Replace("{outBufferBytes}", Uri.EscapeDataString("" + this.outBufferSize));
-                        s = s.Replace("{maxXferBytes}", Uri.EscapeDataString("" + this.maxXferSize));
-                        s = s.Replace("{timeout}", Uri.EscapeDataString("" + this.timeout));
+                        url = url.Replace("{port}", Uri.EscapeDataString("" + this.port));
+                        url = url.Replace("{inBufferBytes}", Uri.EscapeDataString("" + this.inBufferSize));
+                        url = url.Replace("{outBufferBytes}", Uri.EscapeDataString("" + this.outBufferSize));
+                        url = url.Replace("{maxXferBytes}", Uri.EscapeDataString("" + this.maxXferSize));
+                        url = url.Replace("{timeout}", Uri.EscapeDataString("" + this.timeout));
 
                         // Url without the security codes, for logging
-                        string loggedUrl = s;
+                        string loggedUrl = url;
 
                         // Include security codes
-                        s = s.Replace("{code1}", Uri.EscapeDataString(this.code1));
-                        s = s.Replace("{code2}", Uri.EscapeDataString(this.code2));
+                        url = url.Replace("{code1}", Uri.EscapeDataString(this.code1));
+                        url = url.Replace("{code2}", Uri.EscapeDataString(this.code2));
 
-                        System.Net.WebClient c = new System.Net.WebClient();
+                        System.Net.WebClient webClient = new System.Net.WebClient();
 
                         wr("Registration Url: " + loggedUrl);
                         // DownloadString blocks, which is why registration runs on its own thread
                         // and not on the accept path.
-                        string result = c.DownloadString(s);
+                        string result = webClient.DownloadString(url);
 
                         wr("Registration Response: " + result);
                     }
@@ -806,9 +806,9 @@ namespace SpeedTestDll
 			    // Each slot closed is set to null, but socketCount is left unchanged.
 			    for(int i=0; i<this.socketCount; i++)
 			    {
-				    StateObject socket = (StateObject)this.connSockets[i];
+				    StateObject state = (StateObject)this.connSockets[i];
 				
-				    socket.workSocket.Close();
+				    state.workSocket.Close();
 					
 				    this.connSockets[i] = null;
 			    }
@@ -834,7 +834,7 @@ namespace SpeedTestDll
 			    for(int i=0; i<sockets.Length; i++)
 			    {
     				
-				    StateObject socket = (StateObject)sockets[i];
+				    StateObject state = (StateObject)sockets[i];
 
 				    // New lets handle the disconnected socket
 				    try
@@ -843,7 +843,7 @@ namespace SpeedTestDll
 
                         // Reading Available throws on a closed or disposed socket. That throw,
                         // caught below, is what sets forceYes; the value itself is not used.
-                        if (socket.workSocket.Available == 0)
+                        if (state.workSocket.Available == 0)
                         {
                             // do nothing
                         }
@@ -858,12 +858,12 @@ namespace SpeedTestDll
 				    // oldConnMin minutes, it reports not connected, or probing it threw. With the
 				    // default 5 minutes the limit is TimeSpan.TicksPerMinute * 5 = 3,000,000,000
 				    // ticks.
-				    if(socket == null || socket.workSocket == null || ((DateTime.Now.Ticks - socket.connTime) > (TimeSpan.TicksPerMinute*this.oldConnMin)) || (!socket.workSocket.Connected) || forceYes)
+				    if(state == null || state.workSocket == null || ((DateTime.Now.Ticks - state.connTime) > (TimeSpan.TicksPerMinute*this.oldConnMin)) || (!state.workSocket.Connected) || forceYes)
 				    {
 					    try
 					    {
                             wr("##### Removing socket at index: " + i);
-						    this.RemoveSocket(socket);
+						    this.RemoveSocket(state);
 					    }
 					    catch(Exception ex)
 					    {
@@ -1011,8 +1011,8 @@ namespace SpeedTestDll
 		    if (this.shuttingDown) return;
 
 		    // Get the socket that handles the client request.
-		    Socket lstnr = (Socket)ar.AsyncState;
-		    Socket handler = lstnr.EndAccept(ar);
+		    Socket listener = (Socket)ar.AsyncState;
+		    Socket handler = listener.EndAccept(ar);
 
             wr("Socket receive buffer size 1: " + handler.ReceiveBufferSize);
 
@@ -1081,28 +1081,28 @@ namespace SpeedTestDll
                 }
 	    }
 
-	    private byte[] EncodeData(byte[] b2)
+	    private byte[] EncodeData(byte[] data)
 	    {
-            return b2;
+            return data;
 	    }
 	
 	    /// <summary>
 	    /// With shorten set, returns a new array holding the first length bytes. Otherwise it
 	    /// returns the same array.
 	    /// </summary>
-	    private byte[] DecodeData(byte[] b2, Int32 length, Boolean shorten)
+	    private byte[] DecodeData(byte[] data, Int32 length, Boolean shorten)
 	    {
 		    byte[] b = null;
 		
 		    if(shorten)
 		    {
 			    byte[] temp = new byte[length];
-			    Array.Copy(b2, 0, temp, 0, length);
+			    Array.Copy(data, 0, temp, 0, length);
 			    b = temp;
 		    }
 		    else
 		    {
-			    b = b2;
+			    b = data;
 		    }
 
             return b;
@@ -1204,17 +1204,17 @@ namespace SpeedTestDll
 
                         // Get the code in the first three characters
                         string sCode = System.Text.Encoding.UTF8.GetString(state.inBuffer, 0, 3);
-                        byte[] b2 = null;
+                        byte[] bytes = null;
                         byte[] bSize = null;
 
                         int iKb = KiB_INT;                        // Bytes per KiB
                         int remaining = 0;                          // Remaining bytes to process
-                        int increment = 0;                          // Total number of bytes to send
+                        int totalBytes = 0;                         // Total number of bytes to send
                         int bytesTxd = 0;                           // Total number of bytes transfered
                         int counter = 0;                            // Iterations
 
                         wr("Found Code: " + sCode);
-                        int counter2, counter2Limit;     // Iterations
+                        int chunk, chunkCount;     // Iterations
                         byte[] outBytes;
                         byte[] outBytesSize;
 
@@ -1225,14 +1225,14 @@ namespace SpeedTestDll
 
                                 wr("Bytesread: " + bytesRead);
 
-                                b2 = new byte[4];
-                                Array.Copy(state.inBuffer, 3, b2, 0, 4);
+                                bytes = new byte[4];
+                                Array.Copy(state.inBuffer, 3, bytes, 0, 4);
                                 // The upload header is 7 bytes: the 3-byte code, then a 4-byte
                                 // length at offset 3, decoded by Converter.toInt.
-                                state.expecting = Converter.toInt(b2);
+                                state.expecting = Converter.toInt(bytes);
 
                                 bSize = new byte[4];
-                                Array.Copy(b2, bSize, 4);
+                                Array.Copy(bytes, bSize, 4);
 
                                 // The length is checked against the configured max_xfer_size
                                 // (104857600 bytes, 100 MiB, by default). Zero or negative values
@@ -1389,15 +1389,15 @@ namespace SpeedTestDll
                                 break;
 
                             case "8??": // return in out buffer size bytes 10MB
-                                increment = (int)(10 * iKb * iKb); // 10MB
+                                totalBytes = (int)(10 * iKb * iKb); // 10MB
                                 // This buffer is replaced inside the loop before anything is sent.
                                 outBytes = new byte[this.outBufferSize];
                                 outBytes = EncodeData(outBytes);
 
-                                // The length prefix announces the whole transfer (increment), not
+                                // The length prefix announces the whole transfer (totalBytes), not
                                 // the chunk size, so the client knows how many bytes to read in
                                 // total.
-                                outBytesSize = Converter.toByte(increment);
+                                outBytesSize = Converter.toByte(totalBytes);
                                 outBytesSize = EncodeData(outBytesSize);
 
                                 state.workSocket.Send(outBytesSize, 0, outBytesSize.Length, 0);
@@ -1409,14 +1409,14 @@ namespace SpeedTestDll
                                 // buffer divides the total evenly, for example 2097152 into
                                 // 10485760, the last pass has remaining 0 and sends an empty
                                 // array.
-                                counter2Limit = increment / this.outBufferSize + 1;
-                                for (counter2 = 0; counter2 < counter2Limit; counter2++)
+                                chunkCount = totalBytes / this.outBufferSize + 1;
+                                for (chunk = 0; chunk < chunkCount; chunk++)
                                 {
                                     // Shortens the final chunk so the bytes sent add up to exactly
-                                    // the announced increment.
-                                    if (bytesTxd + this.outBufferSize > increment)
+                                    // the announced total.
+                                    if (bytesTxd + this.outBufferSize > totalBytes)
                                     {
-                                        remaining = increment - bytesTxd;
+                                        remaining = totalBytes - bytesTxd;
                                         outBytes = new byte[remaining];
                                     }
                                     else
@@ -1438,22 +1438,22 @@ namespace SpeedTestDll
                                 break;
 
                             case "9??": // return in out buffer size bytes 15MB
-                                increment = (int)(15 * iKb * iKb); // 15MB
+                                totalBytes = (int)(15 * iKb * iKb); // 15MB
                                 outBytes = new byte[this.outBufferSize];
                                 outBytes = EncodeData(outBytes);
 
-                                outBytesSize = Converter.toByte(increment);
+                                outBytesSize = Converter.toByte(totalBytes);
                                 outBytesSize = EncodeData(outBytesSize);
 
                                 state.workSocket.Send(outBytesSize, 0, outBytesSize.Length, 0);
 
                                 bytesTxd = 0;
-                                counter2Limit = increment / this.outBufferSize + 1;
-                                for (counter2 = 0; counter2 < counter2Limit; counter2++)
+                                chunkCount = totalBytes / this.outBufferSize + 1;
+                                for (chunk = 0; chunk < chunkCount; chunk++)
                                 {
-                                    if (bytesTxd + this.outBufferSize > increment)
+                                    if (bytesTxd + this.outBufferSize > totalBytes)
                                     {
-                                        remaining = increment - bytesTxd;
+                                        remaining = totalBytes - bytesTxd;
                                         outBytes = new byte[remaining];
                                     }
                                     else
@@ -1474,22 +1474,22 @@ namespace SpeedTestDll
                                 break;
 
                             case "10?": // return in out buffer size bytes 20MB
-                                increment = (int)(20 * iKb * iKb); // 20MB
+                                totalBytes = (int)(20 * iKb * iKb); // 20MB
                                 outBytes = new byte[this.outBufferSize];
                                 outBytes = EncodeData(outBytes);
 
-                                outBytesSize = Converter.toByte(increment);
+                                outBytesSize = Converter.toByte(totalBytes);
                                 outBytesSize = EncodeData(outBytesSize);
 
                                 state.workSocket.Send(outBytesSize, 0, outBytesSize.Length, 0);
 
                                 bytesTxd = 0;
-                                counter2Limit = increment / this.outBufferSize + 1;
-                                for (counter2 = 0; counter2 < counter2Limit; counter2++)
+                                chunkCount = totalBytes / this.outBufferSize + 1;
+                                for (chunk = 0; chunk < chunkCount; chunk++)
                                 {
-                                    if (bytesTxd + this.outBufferSize > increment)
+                                    if (bytesTxd + this.outBufferSize > totalBytes)
                                     {
-                                        remaining = increment - bytesTxd;
+                                        remaining = totalBytes - bytesTxd;
                                         outBytes = new byte[remaining];
                                     }
                                     else
@@ -1510,22 +1510,22 @@ namespace SpeedTestDll
                                 break;
 
                             case "11?": // return in out buffer size bytes 25MB
-                                increment = (int)(25 * iKb * iKb); // 25MB
+                                totalBytes = (int)(25 * iKb * iKb); // 25MB
                                 outBytes = new byte[this.outBufferSize];
                                 outBytes = EncodeData(outBytes);
 
-                                outBytesSize = Converter.toByte(increment);
+                                outBytesSize = Converter.toByte(totalBytes);
                                 outBytesSize = EncodeData(outBytesSize);
 
                                 state.workSocket.Send(outBytesSize, 0, outBytesSize.Length, 0);
 
                                 bytesTxd = 0;
-                                counter2Limit = increment / this.outBufferSize + 1;
-                                for (counter2 = 0; counter2 < counter2Limit; counter2++)
+                                chunkCount = totalBytes / this.outBufferSize + 1;
+                                for (chunk = 0; chunk < chunkCount; chunk++)
                                 {
-                                    if (bytesTxd + this.outBufferSize > increment)
+                                    if (bytesTxd + this.outBufferSize > totalBytes)
                                     {
-                                        remaining = increment - bytesTxd;
+                                        remaining = totalBytes - bytesTxd;
                                         outBytes = new byte[remaining];
                                     }
                                     else
@@ -1546,22 +1546,22 @@ namespace SpeedTestDll
                                 break;
 
                             case "12?": // return in out buffer size bytes 30MB
-                                increment = (int)(30 * iKb * iKb); // 30MB
+                                totalBytes = (int)(30 * iKb * iKb); // 30MB
                                 outBytes = new byte[this.outBufferSize];
                                 outBytes = EncodeData(outBytes);
 
-                                outBytesSize = Converter.toByte(increment);
+                                outBytesSize = Converter.toByte(totalBytes);
                                 outBytesSize = EncodeData(outBytesSize);
 
                                 state.workSocket.Send(outBytesSize, 0, outBytesSize.Length, 0);
 
                                 bytesTxd = 0;
-                                counter2Limit = increment / this.outBufferSize + 1;
-                                for (counter2 = 0; counter2 < counter2Limit; counter2++)
+                                chunkCount = totalBytes / this.outBufferSize + 1;
+                                for (chunk = 0; chunk < chunkCount; chunk++)
                                 {
-                                    if (bytesTxd + this.outBufferSize > increment)
+                                    if (bytesTxd + this.outBufferSize > totalBytes)
                                     {
-                                        remaining = increment - bytesTxd;
+                                        remaining = totalBytes - bytesTxd;
                                         outBytes = new byte[remaining];
                                     }
                                     else
@@ -1582,22 +1582,22 @@ namespace SpeedTestDll
                                 break;
 
                             case "13?": // return in out buffer size bytes 35MB
-                                increment = (int)(35 * iKb * iKb); // 35MB
+                                totalBytes = (int)(35 * iKb * iKb); // 35MB
                                 outBytes = new byte[this.outBufferSize];
                                 outBytes = EncodeData(outBytes);
 
-                                outBytesSize = Converter.toByte(increment);
+                                outBytesSize = Converter.toByte(totalBytes);
                                 outBytesSize = EncodeData(outBytesSize);
 
                                 state.workSocket.Send(outBytesSize, 0, outBytesSize.Length, 0);
 
                                 bytesTxd = 0;
-                                counter2Limit = increment / this.outBufferSize + 1;
-                                for (counter2 = 0; counter2 < counter2Limit; counter2++)
+                                chunkCount = totalBytes / this.outBufferSize + 1;
+                                for (chunk = 0; chunk < chunkCount; chunk++)
                                 {
-                                    if (bytesTxd + this.outBufferSize > increment)
+                                    if (bytesTxd + this.outBufferSize > totalBytes)
                                     {
-                                        remaining = increment - bytesTxd;
+                                        remaining = totalBytes - bytesTxd;
                                         outBytes = new byte[remaining];
                                     }
                                     else
@@ -1618,22 +1618,22 @@ namespace SpeedTestDll
                                 break;
 
                             case "14?": // return in out buffer size bytes 40MB
-                                increment = (int)(40 * iKb * iKb); // 40MB
+                                totalBytes = (int)(40 * iKb * iKb); // 40MB
                                 outBytes = new byte[this.outBufferSize];
                                 outBytes = EncodeData(outBytes);
 
-                                outBytesSize = Converter.toByte(increment);
+                                outBytesSize = Converter.toByte(totalBytes);
                                 outBytesSize = EncodeData(outBytesSize);
 
                                 state.workSocket.Send(outBytesSize, 0, outBytesSize.Length, 0);
 
                                 bytesTxd = 0;
-                                counter2Limit = increment / this.outBufferSize + 1;
-                                for (counter2 = 0; counter2 < counter2Limit; counter2++)
+                                chunkCount = totalBytes / this.outBufferSize + 1;
+                                for (chunk = 0; chunk < chunkCount; chunk++)
                                 {
-                                    if (bytesTxd + this.outBufferSize > increment)
+                                    if (bytesTxd + this.outBufferSize > totalBytes)
                                     {
-                                        remaining = increment - bytesTxd;
+                                        remaining = totalBytes - bytesTxd;
                                         outBytes = new byte[remaining];
                                     }
                                     else
@@ -1654,22 +1654,22 @@ namespace SpeedTestDll
                                 break;
 
                             case "15?": // return in out buffer size bytes 45MB
-                                increment = (int)(45 * iKb * iKb); // 45MB
+                                totalBytes = (int)(45 * iKb * iKb); // 45MB
                                 outBytes = new byte[this.outBufferSize];
                                 outBytes = EncodeData(outBytes);
 
-                                outBytesSize = Converter.toByte(increment);
+                                outBytesSize = Converter.toByte(totalBytes);
                                 outBytesSize = EncodeData(outBytesSize);
 
                                 state.workSocket.Send(outBytesSize, 0, outBytesSize.Length, 0);
 
                                 bytesTxd = 0;
-                                counter2Limit = increment / this.outBufferSize + 1;
-                                for (counter2 = 0; counter2 < counter2Limit; counter2++)
+                                chunkCount = totalBytes / this.outBufferSize + 1;
+                                for (chunk = 0; chunk < chunkCount; chunk++)
                                 {
-                                    if (bytesTxd + this.outBufferSize > increment)
+                                    if (bytesTxd + this.outBufferSize > totalBytes)
                                     {
-                                        remaining = increment - bytesTxd;
+                                        remaining = totalBytes - bytesTxd;
                                         outBytes = new byte[remaining];
                                     }
                                     else
@@ -1690,22 +1690,22 @@ namespace SpeedTestDll
                                 break;
 
                             case "16?": // return in out buffer size bytes 50MB
-                                increment = (int)(50 * iKb * iKb); // 50MB
+                                totalBytes = (int)(50 * iKb * iKb); // 50MB
                                 outBytes = new byte[this.outBufferSize];
                                 outBytes = EncodeData(outBytes);
 
-                                outBytesSize = Converter.toByte(increment);
+                                outBytesSize = Converter.toByte(totalBytes);
                                 outBytesSize = EncodeData(outBytesSize);
 
                                 state.workSocket.Send(outBytesSize, 0, outBytesSize.Length, 0);
 
                                 bytesTxd = 0;
-                                counter2Limit = increment / this.outBufferSize + 1;
-                                for (counter2 = 0; counter2 < counter2Limit; counter2++)
+                                chunkCount = totalBytes / this.outBufferSize + 1;
+                                for (chunk = 0; chunk < chunkCount; chunk++)
                                 {
-                                    if (bytesTxd + this.outBufferSize > increment)
+                                    if (bytesTxd + this.outBufferSize > totalBytes)
                                     {
-                                        remaining = increment - bytesTxd;
+                                        remaining = totalBytes - bytesTxd;
                                         outBytes = new byte[remaining];
                                     }
                                     else
@@ -1731,8 +1731,8 @@ namespace SpeedTestDll
                                 wr("Empty code! " + state.inBuffer[0] + " - " + state.inBuffer[1] + " - " + state.inBuffer[2]);
                                 wr("Bytesread: " + bytesRead);
 
-                                b2 = BytesFromString(sCode);
-                                handler.Send(b2, 0, b2.Length, 0);
+                                bytes = BytesFromString(sCode);
+                                handler.Send(bytes, 0, bytes.Length, 0);
                                 CloseSocket(state, handler);
 
                                 break;

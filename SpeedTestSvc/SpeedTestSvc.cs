@@ -8,7 +8,7 @@ namespace SpeedTestSvc
     {
         private System.ComponentModel.IContainer components = null;
 
-        public SpeedTest bgb = null;
+        public SpeedTest speedTest = null;
 
         public SpeedTestSvc()
         {
@@ -18,8 +18,8 @@ namespace SpeedTestSvc
 
         protected override void OnStart(string[] args)
         {
-            bgb = new SpeedTest(49986, "SpeedTest Server");
-            bgb.Start();
+            speedTest = new SpeedTest(49986, "SpeedTest Server");
+            speedTest.Start();
             ThreadStart mon = new ThreadStart(MonitorThread);
             Thread monitorThread = new Thread(mon);
             monitorThread.Start();
@@ -28,7 +28,7 @@ namespace SpeedTestSvc
 
         protected override void OnStop()
         {
-            bgb.Stop();
+            speedTest.Stop();
         }
 
         protected override void Dispose(bool disposing)
@@ -47,7 +47,7 @@ namespace SpeedTestSvc
         private void MonitorThread()
         {
             long secIdle = 0;
-            while (bgb != null && !bgb.GetShuttingDown())
+            while (speedTest != null && !speedTest.GetShuttingDown())
             {
                 Thread.Sleep(30000);
                 if (secIdle >= 60 * 60 * 6 * 1000 || secIdle == 0)
