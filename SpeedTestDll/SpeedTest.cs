@@ -62,14 +62,14 @@ namespace SpeedTestDll
 	    /// 2097152 bytes = 2 MiB.
 	    /// </summary>
 	    public const int DEFAULT_IN_BUFFER = 2097152;	             // Default In Buffer
-	    public static string DEFAULT_IN_BUFFER_STR = ""+2097152;	 // Default In Buffer
+	    public static string DEFAULT_IN_BUFFER_STR = ""+DEFAULT_IN_BUFFER;	 // Default In Buffer
 	    public const int DEFAULT_OUT_BUFFER = 2097152;	             // Default Out Buffer
-	    public static string DEFAULT_OUT_BUFFER_STR = ""+2097152;	 // Default Out Buffer
+	    public static string DEFAULT_OUT_BUFFER_STR = ""+DEFAULT_OUT_BUFFER;	 // Default Out Buffer
 	    /// <summary>
 	    /// 104857600 bytes = 100 MiB.
 	    /// </summary>
 	    public const int DEFAULT_MAX_XFER = 104857600;	             // Default Max Tranfer
-	    public static string DEFAULT_MAX_XFER_STR = ""+104857600;	 // Default Max Tranfer
+	    public static string DEFAULT_MAX_XFER_STR = ""+DEFAULT_MAX_XFER;	 // Default Max Tranfer
 
 	    // Limits
 	    private const int MIN_NUM_THREADS = 5;                       // Minimum num threads
@@ -82,9 +82,9 @@ namespace SpeedTestDll
 	    /// 5242880 bytes = 5 MiB. Buffer sizes from config must fall between 1 MiB and 5 MiB.
 	    /// </summary>
 	    private const int MAX_IN_BUFFER_LENGTH = 5242880;            // Maximum bytes to allocate to In Buffer
-	    private const int MIN_IN_BUFFER_LENGTH = 1048576;            // Minimum bytes to allocate to In Buffer
+	    private const int MIN_IN_BUFFER_LENGTH = MiB_INT;            // Minimum bytes to allocate to In Buffer
 	    private const int MAX_OUT_BUFFER_LENGTH = 5242880;           // Maximum bytes to allocate to Out Buffer
-	    private const int MIN_OUT_BUFFER_LENGTH = 1048576;           // Minimum bytes to allocate to Out Buffer
+	    private const int MIN_OUT_BUFFER_LENGTH = MiB_INT;           // Minimum bytes to allocate to Out Buffer
 	    private const int MIN_TIMEOUT = 0;                           // Min timeout in ms
 	    private const int MAX_TIMEOUT = 65534;                       // Max timeout in ms
 	    /// <summary>
@@ -105,8 +105,8 @@ namespace SpeedTestDll
         private Thread[] serverThread;
         public static SpeedTest cApp = null;
 
-        private int inBufferSize = 2097152; // Default 2MB - In Bytes 1048576
-        private int outBufferSize = 2097152; // Default 2MB - In Bytes 10485760
+        private int inBufferSize = DEFAULT_IN_BUFFER; // Default 2 MiB, in bytes
+        private int outBufferSize = DEFAULT_OUT_BUFFER; // Default 2 MiB, in bytes
 
         private long serverRegistrationStart = -1;
         private long serverRegistrationNow = -1;
@@ -243,7 +243,7 @@ namespace SpeedTestDll
                         this.serverRegistrationNow = -1;
 
                         // Set the one day from now expiration date
-                        string url = (string)this.speedTestRegUrl.Clone();
+                        string url = this.speedTestRegUrl;
 
                         DateTime now = DateTime.Now;
                         now = now.AddDays(1);
@@ -647,7 +647,7 @@ namespace SpeedTestDll
 							    Console.WriteLine("Could not parse in buffer size, using default in buffer size: " + this.inBufferSize);
 						    }
 					    }
-					    else if(var.ToUpper().Equals(("MAX_XFER_SIZE")))
+					    else if(var.ToUpper().Equals("MAX_XFER_SIZE"))
 					    {
 						    isInt = false;
 						
@@ -1205,7 +1205,6 @@ namespace SpeedTestDll
                         // Get the code in the first three characters
                         string sCode = System.Text.Encoding.UTF8.GetString(state.inBuffer, 0, 3);
                         byte[] bytes = null;
-                        byte[] bSize = null;
 
                         int iKb = KiB_INT;                        // Bytes per KiB
                         int remaining = 0;                          // Remaining bytes to process
@@ -1231,8 +1230,6 @@ namespace SpeedTestDll
                                 // length at offset 3, decoded by Converter.toInt.
                                 state.expecting = Converter.toInt(bytes);
 
-                                bSize = new byte[4];
-                                Array.Copy(bytes, bSize, 4);
 
                                 // The length is checked against the configured max_xfer_size
                                 // (104857600 bytes, 100 MiB, by default). Zero or negative values
@@ -1359,8 +1356,7 @@ namespace SpeedTestDll
                                 break;
 
                             case "6??": // return 1024K of zero (max)
-                                // Math.Pow(1024, 2) = 1048576 bytes, or 1 MiB.
-                                outBytes = new byte[(int)Math.Pow(iKb, 2)];
+                                outBytes = new byte[MiB_INT];
                                 outBytes = EncodeData(outBytes);
 
                                 outBytesSize = Converter.toByte(outBytes.Length);
@@ -1389,7 +1385,7 @@ namespace SpeedTestDll
                                 break;
 
                             case "8??": // return in out buffer size bytes 10MB
-                                totalBytes = (int)(10 * iKb * iKb); // 10MB
+                                totalBytes = 10 * iKb * iKb; // 10MB
                                 // This buffer is replaced inside the loop before anything is sent.
                                 outBytes = new byte[this.outBufferSize];
                                 outBytes = EncodeData(outBytes);
@@ -1438,7 +1434,7 @@ namespace SpeedTestDll
                                 break;
 
                             case "9??": // return in out buffer size bytes 15MB
-                                totalBytes = (int)(15 * iKb * iKb); // 15MB
+                                totalBytes = 15 * iKb * iKb; // 15MB
                                 outBytes = new byte[this.outBufferSize];
                                 outBytes = EncodeData(outBytes);
 
@@ -1474,7 +1470,7 @@ namespace SpeedTestDll
                                 break;
 
                             case "10?": // return in out buffer size bytes 20MB
-                                totalBytes = (int)(20 * iKb * iKb); // 20MB
+                                totalBytes = 20 * iKb * iKb; // 20MB
                                 outBytes = new byte[this.outBufferSize];
                                 outBytes = EncodeData(outBytes);
 
@@ -1510,7 +1506,7 @@ namespace SpeedTestDll
                                 break;
 
                             case "11?": // return in out buffer size bytes 25MB
-                                totalBytes = (int)(25 * iKb * iKb); // 25MB
+                                totalBytes = 25 * iKb * iKb; // 25MB
                                 outBytes = new byte[this.outBufferSize];
                                 outBytes = EncodeData(outBytes);
 
@@ -1546,7 +1542,7 @@ namespace SpeedTestDll
                                 break;
 
                             case "12?": // return in out buffer size bytes 30MB
-                                totalBytes = (int)(30 * iKb * iKb); // 30MB
+                                totalBytes = 30 * iKb * iKb; // 30MB
                                 outBytes = new byte[this.outBufferSize];
                                 outBytes = EncodeData(outBytes);
 
@@ -1582,7 +1578,7 @@ namespace SpeedTestDll
                                 break;
 
                             case "13?": // return in out buffer size bytes 35MB
-                                totalBytes = (int)(35 * iKb * iKb); // 35MB
+                                totalBytes = 35 * iKb * iKb; // 35MB
                                 outBytes = new byte[this.outBufferSize];
                                 outBytes = EncodeData(outBytes);
 
@@ -1618,7 +1614,7 @@ namespace SpeedTestDll
                                 break;
 
                             case "14?": // return in out buffer size bytes 40MB
-                                totalBytes = (int)(40 * iKb * iKb); // 40MB
+                                totalBytes = 40 * iKb * iKb; // 40MB
                                 outBytes = new byte[this.outBufferSize];
                                 outBytes = EncodeData(outBytes);
 
@@ -1654,7 +1650,7 @@ namespace SpeedTestDll
                                 break;
 
                             case "15?": // return in out buffer size bytes 45MB
-                                totalBytes = (int)(45 * iKb * iKb); // 45MB
+                                totalBytes = 45 * iKb * iKb; // 45MB
                                 outBytes = new byte[this.outBufferSize];
                                 outBytes = EncodeData(outBytes);
 
@@ -1690,7 +1686,7 @@ namespace SpeedTestDll
                                 break;
 
                             case "16?": // return in out buffer size bytes 50MB
-                                totalBytes = (int)(50 * iKb * iKb); // 50MB
+                                totalBytes = 50 * iKb * iKb; // 50MB
                                 outBytes = new byte[this.outBufferSize];
                                 outBytes = EncodeData(outBytes);
 

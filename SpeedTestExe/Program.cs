@@ -12,14 +12,14 @@ namespace SpeedTestExe
         public static void Main(string[] args)
         {
             SpeedTest speedTest = null;
-            int portNumber = 49986;
+            int portNumber = SpeedTest.DEFAULT_PORT;
             string quitText = "Type 'Q' to quit, 'S' for server state, 'C' for current config, 'L' clear console.";
 
             if (args.Length > 0)
             {
                 Console.WriteLine("Found argument, assuming port number.");
-                // A failed parse sets portNumber to 0, so the fallback below passes the literal
-                // default rather than portNumber.
+                // A failed parse sets portNumber to 0, so the fallback below passes
+                // DEFAULT_PORT rather than portNumber.
                 if (int.TryParse(args[0], out portNumber))
                 {
                     Console.WriteLine($"Using port number: {portNumber}");
@@ -27,14 +27,14 @@ namespace SpeedTestExe
                 }
                 else
                 {
-                    Console.WriteLine($"Using default port number: {49986}");
-                    speedTest = new SpeedTest(49986, "NorvotecSpeedTest Service");
+                    Console.WriteLine($"Using default port number: {SpeedTest.DEFAULT_PORT}");
+                    speedTest = new SpeedTest(SpeedTest.DEFAULT_PORT, "NorvotecSpeedTest Service");
                 }
             }
             else
             {
-                Console.WriteLine($"Found NO arguments, using default port number: {49986}");
-                speedTest = new SpeedTest(49986, "NorvotecSpeedTest Service");
+                Console.WriteLine($"Found NO arguments, using default port number: {SpeedTest.DEFAULT_PORT}");
+                speedTest = new SpeedTest(SpeedTest.DEFAULT_PORT, "NorvotecSpeedTest Service");
             }
 
             speedTest.Start();

@@ -18,7 +18,7 @@ namespace SpeedTestSvc
 
         protected override void OnStart(string[] args)
         {
-            speedTest = new SpeedTest(49986, "SpeedTest Server");
+            speedTest = new SpeedTest(SpeedTest.DEFAULT_PORT, "SpeedTest Server");
             speedTest.Start();
             ThreadStart mon = new ThreadStart(MonitorThread);
             Thread monitorThread = new Thread(mon);
